@@ -1,0 +1,10 @@
+using System.Windows.Forms;
+
+namespace NorvaNex
+{
+    internal class IconRow
+    {
+        public PictureBox Icon;
+        public Label Text;
+    }
+}
