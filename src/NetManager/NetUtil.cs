@@ -536,7 +536,7 @@ namespace NetManager
                 int expect = 0;
                 // This builds a byte with only the top `ones` bits set. For ones = 3 that is 0xE0.
                 for (int bit = 7; bit >= 8 - ones; bit--) expect |= (1 << bit);
-                if (ones > 0 && expect != v) return false;
+                if (expect != v) return false;
                 if (toReached && ones > 0) return false; // встретили единицы после 0 - неверно
                 // Any byte with fewer than 8 ones ends the prefix, so every later byte must be 0.
                 if (ones < 8) toReached = true;
