@@ -10,6 +10,8 @@ namespace NorvaNex
 {
     internal static class AppUpdater
     {
+        public const string CurrentVersion = AppConsts.Version;
+
         public class RemoteInfo
         {
             public string Version = "";

@@ -658,7 +658,8 @@ namespace NorvaNex
 
         string CabinetSite()
         {
-            return "https://bg.alvario.ru";
+            string site;
+            return AppSettings.Load().TryGetValue("site", out site) && site.Length > 0 ? site : "https://bg.alvario.ru";
         }
 
         // --- settings ---

@@ -200,7 +200,7 @@ namespace NorvaNex
                     {
                         // An explicit user data folder under LocalApplicationData, shared by name
                         // with the app's browser data.
-                        string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BgAlvario", "EBWebView");
+                        string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JalreLix", "EBWebView");
                         var env = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, folder, null);
                         await wv.EnsureCoreWebView2Async(env);
                         WT("wv2 environment OK");
@@ -374,13 +374,13 @@ namespace NorvaNex
                     // -1 attaches to the parent process console, so a GUI executable can print to
                     // the command prompt that started it.
                     AttachConsole(-1);
-                    Console.WriteLine("seldelor.alvario.ru " + AppUpdater.CurrentVersion);
+                    Console.WriteLine("bg.alvario.ru " + AppUpdater.CurrentVersion);
                     return;
                 }
                 if (k == "--help" || k == "/help" || k == "-h" || k == "/?")
                 {
                     AttachConsole(-1);
-                    Console.WriteLine("seldelor.alvario.ru " + AppUpdater.CurrentVersion);
+                    Console.WriteLine("bg.alvario.ru " + AppUpdater.CurrentVersion);
                     Console.WriteLine("Usage: seldelor.alvario.ru.exe [/minimized] [--version] [--selftest]");
                     return;
                 }
