@@ -288,6 +288,22 @@ namespace NetManager
             string ifArg = Quote(ifaceName);
             string output;
             string ignored;
+            string d1 = dns1 == null ? "" : dns1.Trim();
+            string d2 = dns2 == null ? "" : dns2.Trim();
+            if (!dhcpDns)
+            {
+                // Статический DNS обязателен: пустой или невалидный адрес — ошибка.
+                // DNS проверяется до того, как netsh что-либо изменит.
+                if (d1.Length == 0)
+                {
+                    error = "Некорректный DNS: не указан"; return false;
+                }
+                if (!IsValidIp(d1))
+                {
+                    error = "Некорректный DNS: " + d1; return false;
+                }
+                if (d2.Length > 0 && !IsValidIp(d2)) { error = "Некорректный DNS-2: " + d2; return false; }
+            }
 
             // The address is changed before DNS. If the DNS step fails, the new address setting
             // stays applied and false is returned.
@@ -324,17 +340,6 @@ namespace NetManager
             }
             else
             {
-                string d1 = dns1 == null ? "" : dns1.Trim();
-                string d2 = dns2 == null ? "" : dns2.Trim();
-                // Статический DNS обязателен: пустой или невалидный адрес — ошибка.
-                if (d1.Length == 0)
-                {
-                    error = "Некорректный DNS: не указан"; return false;
-                }
-                if (!IsValidIp(d1))
-                {
-                    error = "Некорректный DNS: " + d1; return false;
-                }
                 if (!RunHidden("netsh.exe",
                     "interface ipv4 set dnsservers name=" + ifArg + " source=static address=" + d1 +
                     " register=primary validate=no",
@@ -346,8 +351,6 @@ namespace NetManager
                     out output, out ignored);
                 if (d2.Length > 0)
                 {
-                    // The second DNS is validated only after the primary has already been written.
-                    if (!IsValidIp(d2)) { error = "Некорректный DNS-2: " + d2; return false; }
                     if (!RunHidden("netsh.exe",
                         "interface ipv4 add dnsservers name=" + ifArg + " address=" + d2 + " index=2 validate=no",
                         out output, out error))

@@ -7,8 +7,6 @@ namespace NetManager.Tests
     /// <summary>NetUtil's address profiles, run through the netsh/ipconfig stand-ins in stubs/bin.</summary>
     public class ProfilesTests
     {
-        // NetUtil.ApplyConfig runs netsh for the address before it checks the DNS values.
-        private const string SetsAddressFirst = "ApplyConfig sets the address before it checks DNS";
         private readonly string _if;
         private string _e;
 
@@ -22,8 +20,8 @@ namespace NetManager.Tests
         [InlineData("10.0.0.300", "255.255.255.0", "9.9.9.9")]
         [InlineData("10.0.0.5", "255.0.255.0", "9.9.9.9")]
         [InlineData("10.0.0.5", "255.255.255.1", "9.9.9.9")]
-        [InlineData("10.0.0.5", "255.255.255.0", "", Skip = SetsAddressFirst)]
-        [InlineData("10.0.0.5", "255.255.255.0", "9.9.x.9", Skip = SetsAddressFirst)]
+        [InlineData("10.0.0.5", "255.255.255.0", "")]
+        [InlineData("10.0.0.5", "255.255.255.0", "9.9.x.9")]
         public void ApplyConfigRefusesBadValuesBeforeRunningAnything(string ip, string mask, string dns)
         {
             Assert.False(NetUtil.ApplyConfig(_if, false, ip, mask, "", false, dns, "", out _e));
