@@ -27,7 +27,8 @@ namespace NetManager
 
         public static void Write(string text)
         {
-            string line = DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + "  " + text;
+            // Одна запись — одна строка файла.
+            string line = DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + "  " + text.Replace("\r", "").Replace("\n", " ");
             lock (Sync)
             {
                 try

@@ -5,6 +5,7 @@ using Xunit;
 
 namespace NetManager.Tests
 {
+    [Collection("config files")]
     public class WindowTests
     {
         [Fact]

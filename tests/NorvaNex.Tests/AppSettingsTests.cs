@@ -7,19 +7,21 @@ namespace NorvaNex.Tests
 {
     public class AppSettingsTests : IDisposable
     {
-        private readonly string _saved;
+        // Mono reads XDG_CONFIG_HOME for ApplicationData on every call: the real settings stay untouched.
+        private readonly string _oldXdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        private readonly string _temp = Path.Combine(Path.GetTempPath(), "norvanex-settings-" + Guid.NewGuid().ToString("N"));
 
         public AppSettingsTests()
         {
-            _saved = File.Exists(AppSettings.SettingsPath()) ? File.ReadAllText(AppSettings.SettingsPath()) : null;
-            File.Delete(AppSettings.SettingsPath());
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _temp);
+            Assert.StartsWith(_temp, AppSettings.SettingsPath());
         }
 
         public void Dispose()
         {
             File.Delete(AppSettings.PythonConfigPath());
-            if (_saved != null) File.WriteAllText(AppSettings.SettingsPath(), _saved);
-            else File.Delete(AppSettings.SettingsPath());
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldXdg);
+            try { Directory.Delete(_temp, true); } catch { }
         }
 
         [Fact]
