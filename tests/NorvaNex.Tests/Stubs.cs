@@ -20,21 +20,24 @@ namespace NorvaNex.Tests
             Environment.SetEnvironmentVariable("LD_LIBRARY_PATH", Lib);
         }
 
-        /// <summary>Runs the exe with its own settings folder pointing at this machine.</summary>
+        /// <summary>Runs the exe in its own home, with settings pointing at this machine.</summary>
         public static int RunExe(string args, out string output)
         {
             string home = Path.Combine(Path.GetTempPath(), "norvanex-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(home, "JalreLix"));
-            File.WriteAllText(Path.Combine(home, "JalreLix", "settings.txt"),
+            Directory.CreateDirectory(Path.Combine(home, ".config", "JalreLix"));
+            File.WriteAllText(Path.Combine(home, ".config", "JalreLix", "settings.txt"),
                 "site=http://127.0.0.1:" + FreePort() + "\r\nnodes=127.0.0.1,127.0.0.2,127.0.0.3\r\n");
             var psi = new ProcessStartInfo(Exe, args);
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
-            psi.EnvironmentVariables["XDG_CONFIG_HOME"] = home;
+            // its own home: settings, journal and Mono's registry (the Run key) stay out of the real one
+            psi.EnvironmentVariables["HOME"] = home;
+            psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
             using (Process p = Process.Start(psi))
             {
                 output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
+                try { Directory.Delete(home, true); } catch { }
                 return p.ExitCode;
             }
         }
