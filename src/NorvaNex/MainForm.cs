@@ -69,6 +69,7 @@ namespace NorvaNex
             RefreshLogView();
             if (minimized || (chkStartMin.Checked && settingsExisted && !Program.ElevRestart))
             {
+                startedMinimized = true;
                 HideToTray();
             }
             // Первый пинг — отложенно

@@ -381,7 +381,7 @@ namespace NorvaNex
                 {
                     AttachConsole(-1);
                     Console.WriteLine("bg.alvario.ru " + AppUpdater.CurrentVersion);
-                    Console.WriteLine("Usage: seldelor.alvario.ru.exe [/minimized] [--version] [--selftest]");
+                    Console.WriteLine("Usage: bg.alvario.ru.exe [/minimized] [--version] [--selftest]");
                     return;
                 }
                 if (k == "--selftest" || k == "/selftest")

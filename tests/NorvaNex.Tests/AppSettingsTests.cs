@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Windows.Forms;
 using Xunit;
 
 namespace NorvaNex.Tests
@@ -51,6 +52,26 @@ namespace NorvaNex.Tests
             AppSettings.ImportPythonConfigOnce(s);
             Assert.False(s.ContainsKey("ip"));
             Assert.Equal("mine", s["password"]);
+        }
+
+        [Theory]
+        [InlineData("1", false)]
+        [InlineData("0", true)]
+        public void StartMinimizedSettingKeepsWindowHiddenOnStartByHand(string startmin, bool visible)
+        {
+            // nodes on this machine; autostart off so the test leaves the Run key alone
+            AppSettings.Save(new Dictionary<string, string> { { "site", "http://127.0.0.1:" + Stubs.FreePort() },
+                { "nodes", "127.0.0.1,127.0.0.2,127.0.0.3" }, { "autostart", "0" }, { "startmin", startmin } });
+            // read at run time: Mono would take AppConsts.Nodes from the settings in place when it compiles this method
+            Assert.Equal("127.0.0.1", ((string[])typeof(AppConsts).GetField("Nodes").GetValue(null))[0]);
+            var form = new MainForm(false);
+            bool? shown = null;
+            form.Shown += delegate
+            {
+                form.BeginInvoke((MethodInvoker)delegate { shown = form.Visible; form.ForceClose(); Application.ExitThread(); });
+            };
+            Application.Run(form);
+            Assert.Equal(visible, shown);
         }
     }
 }
