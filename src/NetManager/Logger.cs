@@ -18,11 +18,7 @@ namespace NetManager
 
         public static string FilePath
         {
-            get
-            {
-                string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                return Path.Combine(Path.Combine(appData, "NetManager"), "log.txt");
-            }
+            get { return Path.Combine(AppSettings.DirectoryPath, "log.txt"); }
         }
 
         public static void Write(string text)
@@ -33,11 +29,12 @@ namespace NetManager
             {
                 try
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-                    var lines = new List<string>(File.Exists(FilePath) ? File.ReadAllLines(FilePath, Encoding.UTF8) : new string[0]);
+                    string path = FilePath;
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    var lines = new List<string>(File.Exists(path) ? File.ReadAllLines(path, Encoding.UTF8) : new string[0]);
                     lines.Add(line);
                     if (lines.Count > MaxEntries) lines.RemoveRange(0, lines.Count - MaxEntries);
-                    File.WriteAllLines(FilePath, lines.ToArray(), Encoding.UTF8);
+                    File.WriteAllLines(path, lines.ToArray(), Encoding.UTF8);
                 }
                 catch { }
             }

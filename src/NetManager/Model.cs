@@ -67,7 +67,7 @@ namespace NetManager
         public List<NetProfile> Profiles = new List<NetProfile>();
         public List<MonitorHost> Hosts = new List<MonitorHost>();
 
-        private static string DirectoryPath
+        internal static string DirectoryPath
         {
             get
             {
