@@ -35,7 +35,7 @@ namespace NorvaNex
             return s;
         }
 
-        public static void Save(Dictionary<string, string> s)
+        public static bool Save(Dictionary<string, string> s)
         {
             try
             {
@@ -45,8 +45,9 @@ namespace NorvaNex
                 foreach (KeyValuePair<string, string> kv in s)
                     sb.Append(kv.Key).Append('=').Append(kv.Value).Append("\r\n");
                 File.WriteAllText(path, sb.ToString(), new UTF8Encoding(false));
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
 
         /// <summary>

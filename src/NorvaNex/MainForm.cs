@@ -79,7 +79,7 @@ namespace NorvaNex
             });
             pingTimer = new System.Windows.Forms.Timer();
             pingTimer.Interval = 5 * 60 * 1000;
-            pingTimer.Tick += delegate { try { OnPingTick(); } catch { } };
+            pingTimer.Tick += delegate { ThreadPool.QueueUserWorkItem(delegate(object st) { try { OnPingTick(); } catch { } }); };
             pingTimer.Start();
 
             lastUpdateCheckUtc = DateTime.UtcNow;
@@ -698,7 +698,7 @@ namespace NorvaNex
             try { SetAutostart(ok); } catch { }
         }
 
-        void SaveSettingsState()
+        bool SaveSettingsState()
         {
             try
             {
@@ -708,9 +708,9 @@ namespace NorvaNex
                 s["warndays"] = ((int)numWarn.Value).ToString();
                 s["startmin"] = chkStartMin.Checked ? "1" : "0";
                 s["tray"] = chkTray.Checked ? "1" : "0";
-                AppSettings.Save(s);
+                return AppSettings.Save(s);
             }
-            catch { }
+            catch { return false; }
         }
 
         void OnSaveClick(object sender, EventArgs e)
@@ -754,7 +754,11 @@ namespace NorvaNex
                         ClearState();
                         return;
                     }
-                    SaveSettingsState();
+                    if (!SaveSettingsState())
+                    {
+                        MessageBox.Show(this, "Не удалось записать настройки. Данные не сохранены.\n" + AppSettings.SettingsPath(), AppConsts.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        return;
+                    }
                     MessageBox.Show(this, "IP и пароль сохранены.\nУведомления об отключении включены.", AppConsts.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     StartCabinetRefresh();
                 });
@@ -1289,7 +1293,7 @@ namespace NorvaNex
 
         void OnClosing(object sender, FormClosingEventArgs e)
         {
-            if (!forceExit && chkTray.Checked)
+            if (!forceExit && chkTray.Checked && e.CloseReason == CloseReason.UserClosing)
             {
                 e.Cancel = true;
                 HideToTray();

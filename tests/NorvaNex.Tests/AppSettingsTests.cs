@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -54,16 +55,21 @@ namespace NorvaNex.Tests
             Assert.Equal("mine", s["password"]);
         }
 
-        [Theory]
-        [InlineData("1", false)]
-        [InlineData("0", true)]
-        public void StartMinimizedSettingKeepsWindowHiddenOnStartByHand(string startmin, bool visible)
+        private static void SaveLoopbackSettings(string startmin)
         {
             // nodes on this machine; autostart off so the test leaves the Run key alone
             AppSettings.Save(new Dictionary<string, string> { { "site", "http://127.0.0.1:" + Stubs.FreePort() },
                 { "nodes", "127.0.0.1,127.0.0.2,127.0.0.3" }, { "autostart", "0" }, { "startmin", startmin } });
             // read at run time: Mono would take AppConsts.Nodes from the settings in place when it compiles this method
             Assert.Equal("127.0.0.1", ((string[])typeof(AppConsts).GetField("Nodes").GetValue(null))[0]);
+        }
+
+        [Theory]
+        [InlineData("1", false)]
+        [InlineData("0", true)]
+        public void StartMinimizedSettingKeepsWindowHiddenOnStartByHand(string startmin, bool visible)
+        {
+            SaveLoopbackSettings(startmin);
             var form = new MainForm(false);
             bool? shown = null;
             form.Shown += delegate
@@ -72,6 +78,30 @@ namespace NorvaNex.Tests
             };
             Application.Run(form);
             Assert.Equal(visible, shown);
+        }
+
+        [Fact]
+        public void CloseHidesToTrayButShutdownCloses()
+        {
+            SaveLoopbackSettings("0");
+            var form = new MainForm(false);
+            bool? hidden = null, shutdownCancelled = null;
+            form.Shown += delegate
+            {
+                form.BeginInvoke((MethodInvoker)delegate
+                {
+                    form.Close();
+                    hidden = !form.Visible && !form.IsDisposed;
+                    var e = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+                    typeof(Form).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { e });
+                    shutdownCancelled = e.Cancel;
+                    form.ForceClose();
+                    Application.ExitThread();
+                });
+            };
+            Application.Run(form);
+            Assert.True(hidden);
+            Assert.False(shutdownCancelled);
         }
     }
 }
