@@ -362,7 +362,7 @@ namespace NetManager
                     _lstLog.TopIndex = _lstLog.Items.Count - 1;
                 });
             }
-            catch (ObjectDisposedException) { }
+            catch (InvalidOperationException) { }
         }
 
         private void AttachLogContextMenu(ListBox lb)
@@ -757,9 +757,11 @@ namespace NetManager
             {
                 string err;
                 // This runs off the UI thread. The result comes back through BeginInvoke, which
-                // needs the form's handle.
+                // needs the form's handle; a form closed meanwhile drops it.
                 bool ok = NetUtil.ApplyProfile(prf, out err);
-                BeginInvoke((MethodInvoker)delegate
+                try
+                {
+                    BeginInvoke((MethodInvoker)delegate
                 {
                     if (ok)
                     {
@@ -775,6 +777,8 @@ namespace NetManager
                         SetStatus("Ошибка: " + err, Color.Red);
                     }
                 });
+                }
+                catch (InvalidOperationException) { }
             });
         }
 
@@ -789,7 +793,9 @@ namespace NetManager
             {
                 string err;
                 bool ok = NetUtil.ApplyDhcp(iface, out err);
-                BeginInvoke((MethodInvoker)delegate
+                try
+                {
+                    BeginInvoke((MethodInvoker)delegate
                 {
                     if (ok)
                     {
@@ -803,6 +809,8 @@ namespace NetManager
                         SetStatus("Ошибка: " + err, Color.Red);
                     }
                 });
+                }
+                catch (InvalidOperationException) { }
             });
         }
 
@@ -815,7 +823,9 @@ namespace NetManager
             {
                 string err;
                 bool ok = NetUtil.RenewLease(iface, out err);
-                BeginInvoke((MethodInvoker)delegate
+                try
+                {
+                    BeginInvoke((MethodInvoker)delegate
                 {
                     if (ok)
                     {
@@ -829,6 +839,8 @@ namespace NetManager
                         SetStatus("Ошибка: " + err, Color.Red);
                     }
                 });
+                }
+                catch (InvalidOperationException) { }
             });
         }
 
@@ -856,7 +868,9 @@ namespace NetManager
             {
                 string err;
                 bool ok = NetUtil.ApplyConfig(iface, dhcpAddr, ip, mask, gw, dhcpDns, d1, d2, out err);
-                BeginInvoke((MethodInvoker)delegate
+                try
+                {
+                    BeginInvoke((MethodInvoker)delegate
                 {
                     UpdateEditState();
                     if (ok)
@@ -872,6 +886,8 @@ namespace NetManager
                         SetStatus("Ошибка: " + err, Color.Red);
                     }
                 });
+                }
+                catch (InvalidOperationException) { }
             });
         }
 
@@ -1121,7 +1137,7 @@ namespace NetManager
             // Engine events come from outside the UI thread. UI work is marshalled, and an update
             // for a closing form is dropped.
             try { BeginInvoke((MethodInvoker)delegate { RefreshMtrList(); }); }
-            catch (ObjectDisposedException) { }
+            catch (InvalidOperationException) { }
         }
 
         private void OnMtrSample(double rtt)
@@ -1130,7 +1146,7 @@ namespace NetManager
             // Converted before marshalling so the closure holds only the float.
             float value = (float)rtt;
             try { BeginInvoke((MethodInvoker)delegate { _graph.AddSample(value); }); }
-            catch (ObjectDisposedException) { }
+            catch (InvalidOperationException) { }
         }
 
         private void RefreshMtrList()
@@ -1458,7 +1474,7 @@ namespace NetManager
                     }
                 });
                 }
-                catch (ObjectDisposedException) { }
+                catch (InvalidOperationException) { }
             });
         }
 
@@ -1497,7 +1513,7 @@ namespace NetManager
                     ApplyWifiFilter();
                 });
                 }
-                catch (ObjectDisposedException) { _wifiScanBusy = false; }
+                catch (InvalidOperationException) { _wifiScanBusy = false; }
             });
         }
 
@@ -1591,12 +1607,16 @@ namespace NetManager
                 {
                     string err;
                     bool ok = WifiApi.Connect(iface, net.ProfileName, out err);
-                    BeginInvoke((MethodInvoker)delegate
+                    try
+                    {
+                        BeginInvoke((MethodInvoker)delegate
                     {
                         Logger.Write(ok ? "Подключение к «" + net.Ssid + "» запущено." : "Ошибка подключения к «" + net.Ssid + "»: " + err);
                         SetStatus(ok ? "Подключение к «" + net.Ssid + "» запущено." : "Ошибка: " + err, ok ? Color.FromArgb(0, 92, 190) : Color.Red);
                         ScanWifi();
                     });
+                    }
+                    catch (InvalidOperationException) { }
                 });
                 return;
             }
@@ -1612,7 +1632,9 @@ namespace NetManager
             {
                 string err;
                 bool ok = WifiApi.ConnectWithPassword(iface, net.Ssid, password, false, out err);
-                BeginInvoke((MethodInvoker)delegate
+                try
+                {
+                    BeginInvoke((MethodInvoker)delegate
                 {
                     Logger.Write(ok ? "Создан профиль и подключение к «" + net.Ssid + "» запущено." : "Ошибка подключения к «" + net.Ssid + "»: " + err);
                     SetStatus(ok ? "Подключение к «" + net.Ssid + "» запущено." : "Ошибка: " + err, ok ? Color.FromArgb(0, 92, 190) : Color.Red);
@@ -1620,6 +1642,8 @@ namespace NetManager
                     // still running.
                     ScanWifi();
                 });
+                }
+                catch (InvalidOperationException) { }
             });
         }
 
@@ -1813,7 +1837,7 @@ namespace NetManager
                         SetStatus(host + ": нет ответа (тайм-аут или недоступен).", Color.Red);
                 });
                 }
-                catch (ObjectDisposedException) { }
+                catch (InvalidOperationException) { }
             });
         }
 
@@ -1867,7 +1891,7 @@ namespace NetManager
                     RefreshMonList();
                 });
             }
-            catch (ObjectDisposedException) { }
+            catch (InvalidOperationException) { }
         }
 
         private void OnMonUp(MonitorHost h)
@@ -1884,7 +1908,7 @@ namespace NetManager
                     RefreshMonList();
                 });
             }
-            catch (ObjectDisposedException) { }
+            catch (InvalidOperationException) { }
         }
 
         // ПАРАМЕТРЫ

@@ -2,6 +2,7 @@ namespace NetManager
 {
     using System;
     using System.Collections.Generic;
+    using System.Diagnostics;
     using System.Net;
     using System.Net.NetworkInformation;
     using System.Net.Sockets;
@@ -60,7 +61,7 @@ namespace NetManager
         private readonly object _sync = new object();
         private readonly List<MtrHop> _hops = new List<MtrHop>();
 
-        private Thread _thread;
+        private volatile Thread _thread;
         private volatile bool _stop;
         private int _timeoutMs = 1000;
         private int _intervalMs = 500;
@@ -74,6 +75,8 @@ namespace NetManager
         public event Action<double> TargetSample;     // RTT цели; -1 если недостижима
 
         public bool Running { get { return _thread != null && _thread.IsAlive; } }
+        // A worker also stops once a later Start has put another thread in its place.
+        private bool Stopped { get { return _stop || _thread != Thread.CurrentThread; } }
         public bool TargetReached { get { return _targetReached; } }
         public string TargetAddress { get { return _targetAddr != null ? _targetAddr.ToString() : ""; } }
 
@@ -99,7 +102,8 @@ namespace NetManager
         public void Stop()
         {
             // Waits at most 3 s for the worker. A probe in flight can hold the worker for up to
-            // the timeout.
+            // the timeout; a worker still running then ends at its next check, and once a later
+            // Start has replaced it, it raises no more events.
             _stop = true;
             Thread t = _thread;
             if (t != null && t.IsAlive)
@@ -151,6 +155,7 @@ namespace NetManager
         private void Worker()
         {
             // Определяем цель: IP или DNS
+            IPAddress target = null;
             try
             {
                 IPAddress parsed;
@@ -158,18 +163,20 @@ namespace NetManager
                 // IPv4 address at all.
                 if (IPAddress.TryParse(_target, out parsed))
                 {
-                    _targetAddr = parsed;
+                    target = parsed;
                 }
                 else
                 {
                     IPAddress[] a = Dns.GetHostAddresses(_target);
-                    _targetAddr = null;
                     for (int i = 0; i < a.Length; i++)
-                        if (a[i].AddressFamily == AddressFamily.InterNetwork) { _targetAddr = a[i]; break; }
-                    if (_targetAddr == null && a.Length > 0) _targetAddr = a[0];
+                        if (a[i].AddressFamily == AddressFamily.InterNetwork) { target = a[i]; break; }
+                    if (target == null && a.Length > 0) target = a[0];
                 }
             }
-            catch { _targetAddr = null; }
+            catch { target = null; }
+            // A worker that a later Start replaced during a slow lookup leaves the new run alone.
+            if (_thread != Thread.CurrentThread) return;
+            _targetAddr = target;
 
             // If the target does not resolve, one RoundComplete fires with an empty hop list and
             // the worker ends. Running then turns false and TargetAddress is empty.
@@ -187,19 +194,20 @@ namespace NetManager
                 Random r = new Random();
                 for (int i = 0; i < payload.Length; i++) payload[i] = (byte)r.Next(256);
 
-                while (!_stop)
+                while (!Stopped)
                 {
                     bool reached = false;
                     double reachedRtt = -1;
 
-                    for (int ttl = 1; ttl <= MaxHopsLimit && !_stop; ttl++)
+                    for (int ttl = 1; ttl <= MaxHopsLimit && !Stopped; ttl++)
                     {
                         MtrHop hop = GetOrCreateHop(ttl);
                         PingReply reply = null;
+                        Stopwatch sw = Stopwatch.StartNew();
                         try
                         {
                             // Don't-fragment is set. A hop that answers TtlExpired supplies its
-                            // own address and RTT.
+                            // own address; its RTT is timed here, as the reply holds 0 for it.
                             PingOptions opt = new PingOptions(ttl, true);
                             reply = ping.Send(_targetAddr, _timeoutMs, payload, opt);
                         }
@@ -224,7 +232,7 @@ namespace NetManager
                             }
                             else if (reply.Status == IPStatus.TtlExpired)
                             {
-                                rtt = reply.RoundtripTime;
+                                rtt = sw.ElapsedMilliseconds;
                                 hopAddr = reply.Address != null ? reply.Address.ToString() : "";
                             }
                         }
@@ -247,6 +255,7 @@ namespace NetManager
                         if (reached) break;
                     }
 
+                    if (_thread != Thread.CurrentThread) break;
                     Action<double> sample = TargetSample;
                     // -1 means the round ended without reaching the target, including when it was
                     // stopped partway.
@@ -255,7 +264,7 @@ namespace NetManager
                     if (done != null) done();
 
                     // Интервал между раундами, с проверкой флага остановки
-                    for (int waited = 0; !_stop && waited < _intervalMs; waited += 50)
+                    for (int waited = 0; !Stopped && waited < _intervalMs; waited += 50)
                         Thread.Sleep(50);
                 }
             }

@@ -22,7 +22,7 @@ namespace NetManager
 
         private readonly object _sync = new object();
         private readonly List<MonState> _states = new List<MonState>();
-        private Thread _thread;
+        private volatile Thread _thread;
         private volatile bool _stop;
         private int _threshold = 3;  // подряд неудач, чтобы объявить потерю
 
@@ -33,6 +33,9 @@ namespace NetManager
         /// Values below 1 become 1, so a single failed ping can be enough to declare a loss.
         /// </summary>
         public int Threshold { get { return _threshold; } set { _threshold = value < 1 ? 1 : value; } }
+
+        // A worker also stops once Stop has let go of it, even if a later Start runs another one.
+        private bool Stopped { get { return _stop || _thread != Thread.CurrentThread; } }
 
         // При обновлении списка состояние существующих хостов (по хосту и интервалу) сохраняется,
         // добавляем/убираем не перетирая состояние Up/Fails. Новый хост: первый пинг ~1 c.
@@ -100,7 +103,7 @@ namespace NetManager
         {
             using (Ping ping = new Ping())
             {
-                while (!_stop)
+                while (!Stopped)
                 {
                     List<MonState> due = new List<MonState>();
                     DateTime now = DateTime.Now;
@@ -117,7 +120,7 @@ namespace NetManager
                         }
                     }
 
-                    for (int i = 0; i < due.Count && !_stop; i++)
+                    for (int i = 0; i < due.Count && !Stopped; i++)
                     {
                         MonState st = due[i];
                         // For example, 1 s gives 900 ms, 3 s gives 2700 ms, and 10 s or more gives
@@ -133,6 +136,8 @@ namespace NetManager
                             if (r != null && r.Status == IPStatus.Success) rtt = r.RoundtripTime;
                         }
                         catch { }
+                        // A ping that outlasted Stop's wait is not counted.
+                        if (_thread != Thread.CurrentThread) break;
 
                         bool notifyDown = false, notifyUp = false;
                         lock (_sync)
@@ -175,7 +180,7 @@ namespace NetManager
                     }
 
                     // пауза ~400 мс шагами по 50 мс, с проверкой флага остановки
-                    for (int waited = 0; !_stop && waited < 400; waited += 50)
+                    for (int waited = 0; !Stopped && waited < 400; waited += 50)
                         Thread.Sleep(50);
                 }
             }

@@ -79,6 +79,11 @@ namespace NetManager
             ref int pData, IntPtr pReserved);
 
         [DllImport("wlanapi.dll")]
+        private static extern uint WlanSetInterface(
+            IntPtr hClientHandle, ref Guid pInterfaceGuid, uint dwOpcode, uint dwDataSize,
+            ref WLAN_PHY_RADIO_STATE pData, IntPtr pReserved);
+
+        [DllImport("wlanapi.dll")]
         private static extern void WlanFreeMemory(IntPtr pMemory);
 
         private const uint WLAN_INTF_OPCODE_AUTOCONF_ENABLED = 0x00000001;
@@ -177,6 +182,14 @@ namespace NetManager
             public IntPtr pDesiredBssidList;
             public uint dot11BssType;
             public uint dwFlags;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        internal struct WLAN_PHY_RADIO_STATE
+        {
+            public uint dwPhyIndex;
+            public int dot11SoftwareRadioState;
+            public int dot11HardwareRadioState;
         }
 
         /// <summary>Доступна ли служба WLAN вообще (wlansvc запущена).</summary>
@@ -656,8 +669,9 @@ namespace NetManager
             if (!QueryOpCode(iface, WLAN_INTF_OPCODE_RADIO_STATE, out ptr)) return null;
             try
             {
-                // Unknown (0) or any other value maps to null.
-                int r = Marshal.ReadInt32(ptr);
+                // WLAN_RADIO_STATE: the PHY count (4), then the first PHY's index (4) and its
+                // software state. Unknown (0) or any other value maps to null.
+                int r = Marshal.ReadInt32(ptr, 8);
                 if (r == DOT11_RADIO_STATE_ON) return true;
                 if (r == DOT11_RADIO_STATE_OFF) return false;
                 return null;
@@ -678,10 +692,12 @@ namespace NetManager
                 if (s.Ok)
                 {
                     Guid g = iface;
-                    // The state goes in as a 4-byte int, matching the data size of 4 passed below.
-                    int state = on ? DOT11_RADIO_STATE_ON : DOT11_RADIO_STATE_OFF;
+                    // The state goes in as a WLAN_PHY_RADIO_STATE for PHY 0.
+                    var state = new WLAN_PHY_RADIO_STATE();
+                    state.dot11SoftwareRadioState = on ? DOT11_RADIO_STATE_ON : DOT11_RADIO_STATE_OFF;
+                    state.dot11HardwareRadioState = state.dot11SoftwareRadioState;
                     uint rc = WlanSetInterface(s.Handle, ref g,
-                        WLAN_INTF_OPCODE_RADIO_STATE, 4, ref state, IntPtr.Zero);
+                        WLAN_INTF_OPCODE_RADIO_STATE, (uint)Marshal.SizeOf(state), ref state, IntPtr.Zero);
                     if (rc == 0) return true;
                     error = "wlanapi.radio_state: ошибка " + rc;
                 }

@@ -8,7 +8,7 @@
  * live in this process only; nothing is written to disk.
  *
  * Memory layouts are the ones WifiApi.cs reads (sizes and offsets checked below). The radio
- * state is a single 4-byte DOT11_RADIO_STATE both ways, as WifiApi reads and writes it.
+ * state is read as a WLAN_RADIO_STATE (one PHY) and set as a WLAN_PHY_RADIO_STATE.
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
@@ -100,6 +100,9 @@ typedef struct {
     const void *bssid_list;
     DWORD bss_type, flags;
 } CONNECTION_PARAMETERS;
+
+typedef struct { DWORD phy_index, software_state, hardware_state; } PHY_RADIO_STATE;
+typedef struct { DWORD n_phys; PHY_RADIO_STATE phys[64]; } RADIO_STATE;
 
 _Static_assert(sizeof(INTERFACE_INFO) == 532, "interface info");
 _Static_assert(sizeof(AVAILABLE_NETWORK) == 628, "available network");
@@ -558,12 +561,18 @@ DWORD WlanQueryInterface(void *handle, const void *guid, DWORD opcode, void *res
     if (rc) return rc;
     *value_type = 2;  /* set by user */
     pthread_mutex_lock(&lock);
-    if (opcode == OPCODE_AUTOCONF || opcode == OPCODE_BACKGROUND_SCAN || opcode == OPCODE_RADIO_STATE) {
+    if (opcode == OPCODE_AUTOCONF || opcode == OPCODE_BACKGROUND_SCAN) {
         DWORD *v = malloc(4);
-        *v = opcode == OPCODE_AUTOCONF ? autoconf
-           : opcode == OPCODE_BACKGROUND_SCAN ? background_scan : radio;
+        *v = opcode == OPCODE_AUTOCONF ? autoconf : background_scan;
         *size = 4;
         *data = v;
+    }
+    else if (opcode == OPCODE_RADIO_STATE) {
+        RADIO_STATE *r = calloc(1, sizeof *r);
+        r->n_phys = 1;
+        r->phys[0].software_state = r->phys[0].hardware_state = radio;
+        *size = sizeof *r;
+        *data = r;
     }
     else if (opcode != OPCODE_CURRENT_CONNECTION) rc = ERROR_INVALID_PARAMETER;
     else if (!(w = connected_net(nets, load_networks(nets)))) rc = ERROR_INVALID_STATE;
@@ -592,11 +601,14 @@ DWORD WlanSetInterface(void *handle, const void *guid, DWORD opcode, DWORD size,
     (void)reserved;
     int rc = bad_call(handle, guid);
     if (rc) return rc;
-    if (size != 4 || !data) return ERROR_INVALID_PARAMETER;
+    if (!data || size != (opcode == OPCODE_RADIO_STATE ? sizeof(PHY_RADIO_STATE) : 4))
+        return ERROR_INVALID_PARAMETER;
+    const PHY_RADIO_STATE *phy = (const PHY_RADIO_STATE *)data;
     pthread_mutex_lock(&lock);
-    if (opcode == OPCODE_RADIO_STATE && (*data == RADIO_ON || *data == RADIO_OFF)) {
-        radio = *data;
-        if (radio == RADIO_OFF) disconnect();
+    if (opcode == OPCODE_RADIO_STATE) {
+        if (phy->phy_index != 0 || (phy->software_state != RADIO_ON && phy->software_state != RADIO_OFF))
+            rc = ERROR_INVALID_PARAMETER;
+        else if ((radio = phy->software_state) == RADIO_OFF) disconnect();
     }
     else if (opcode == OPCODE_BACKGROUND_SCAN) background_scan = *data != 0;
     else if (opcode == OPCODE_AUTOCONF) autoconf = *data != 0;

@@ -48,6 +48,25 @@ namespace NetManager.Tests
         }
 
         [Fact]
+        public void StopThenStartWhileOldWorkerIsHeldLeavesOneWorker()
+        {
+            Thread first = null;
+            var held = new ManualResetEventSlim();
+            using (var mon = new PingMonitor())
+            {
+                mon.Threshold = 1;
+                // the first loss's handler holds its worker past Stop's 3 s wait
+                mon.HostDown += h => { if (first == null) { first = Thread.CurrentThread; held.Set(); Thread.Sleep(3500); } };
+                mon.SetHosts(new List<MonitorHost> { new MonitorHost { Host = Dead, IntervalSec = 0 } });
+                mon.Start();
+                Assert.True(held.Wait(5000), "first loss");
+                mon.Stop();
+                mon.Start();
+                Assert.True(first.Join(2000), "the replaced worker still runs");
+            }
+        }
+
+        [Fact]
         public void SetHostsKeepsStateOfHostsThatStay()
         {
             var mon = new PingMonitor();

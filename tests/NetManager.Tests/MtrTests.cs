@@ -31,6 +31,23 @@ namespace NetManager.Tests
         }
 
         [Fact]
+        public void RestartWhileOldWorkerIsHeldLeavesOneWorker()
+        {
+            Thread first = null;
+            var held = new ManualResetEventSlim();
+            using (var mtr = new MtrEngine())
+            {
+                // the first round's handler holds its worker past Stop's 3 s wait
+                mtr.RoundComplete += () => { if (first == null) { first = Thread.CurrentThread; held.Set(); Thread.Sleep(3500); } };
+                mtr.Start("127.0.0.1", 200, 100);
+                Assert.True(held.Wait(5000), "first round");
+                mtr.Start("127.0.0.1", 200, 100);
+                Assert.True(first.Join(2000), "the replaced worker still runs");
+                Assert.True(mtr.Running);
+            }
+        }
+
+        [Fact]
         public void HopStatsCountRepliesAndLosses()
         {
             var h = new MtrHop();
