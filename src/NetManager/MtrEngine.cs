@@ -75,7 +75,7 @@ namespace NetManager
         public event Action<double> TargetSample;     // RTT цели; -1 если недостижима
 
         public bool Running { get { return _thread != null && _thread.IsAlive; } }
-        // A worker also stops once a later Start has put another thread in its place.
+        // A worker also stops once Stop has let go of it, even if a later Start runs another one.
         private bool Stopped { get { return _stop || _thread != Thread.CurrentThread; } }
         public bool TargetReached { get { return _targetReached; } }
         public string TargetAddress { get { return _targetAddr != null ? _targetAddr.ToString() : ""; } }
