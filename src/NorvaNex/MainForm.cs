@@ -183,7 +183,7 @@ namespace NorvaNex
             hicon.Size = new Size(32, 32);
             hicon.SizeMode = PictureBoxSizeMode.CenterImage;
             header.Controls.Add(hicon);
-            FaIcons.SetPicture(hicon, '\uF1EB', Color.White, 28);
+            FaIcons.SetPicture(hicon, Fa.Wifi, Color.White, 28);
 
             Label header_lbl = new Label();
             header_lbl.Text = "bg.alvario.ru — диагностика интернета";
@@ -205,7 +205,7 @@ namespace NorvaNex
             updBtn.Size = new Size(44, 40);
             updBtn.Cursor = Cursors.Hand;
             header.Controls.Add(updBtn);
-            FaIcons.SetGlyph(updBtn, '\uF021', 13f);
+            FaIcons.SetGlyph(updBtn, Fa.Refresh, 13f);
             updBtn.Click += this.OnCheckUpdatesClick;
 
             tabs = new TabControl();
@@ -232,30 +232,30 @@ namespace NorvaNex
             Label ipLbl = new Label(); ipLbl.Text = "IP:"; ipLbl.Font = FontBold; ipLbl.ForeColor = ColText;
             ipLbl.Location = new Point(34, 32); ipLbl.Size = new Size(30, 22); cabCard.Controls.Add(ipLbl);
             PictureBox ipIcon = new PictureBox(); ipIcon.Location = new Point(12, 32); ipIcon.Size = new Size(18, 18);
-            cabCard.Controls.Add(ipIcon); FaIcons.SetPicture(ipIcon, '\uF108', ColBlue, 16);
+            cabCard.Controls.Add(ipIcon); FaIcons.SetPicture(ipIcon, Fa.Desktop, ColBlue, 16);
             txtIp = new TextBox(); txtIp.Font = FontMain; txtIp.Location = new Point(64, 30); txtIp.Size = new Size(70, 22);
             cabCard.Controls.Add(txtIp);
             PictureBox passIcon = new PictureBox(); passIcon.Location = new Point(144, 32); passIcon.Size = new Size(18, 18);
-            cabCard.Controls.Add(passIcon); FaIcons.SetPicture(passIcon, '\uF023', ColBlue, 16);
+            cabCard.Controls.Add(passIcon); FaIcons.SetPicture(passIcon, Fa.Lock, ColBlue, 16);
             Label passLbl = new Label(); passLbl.Text = "Пароль:"; passLbl.Font = FontBold; passLbl.ForeColor = ColText;
             passLbl.Location = new Point(166, 32); passLbl.Size = new Size(60, 22); cabCard.Controls.Add(passLbl);
             txtPass = new TextBox(); txtPass.Font = FontMain; txtPass.Location = new Point(226, 30); txtPass.Size = new Size(110, 22);
             txtPass.UseSystemPasswordChar = true; cabCard.Controls.Add(txtPass);
             PictureBox warnIcon = new PictureBox(); warnIcon.Location = new Point(346, 32); warnIcon.Size = new Size(18, 18);
-            cabCard.Controls.Add(warnIcon); FaIcons.SetPicture(warnIcon, '\uF0F3', ColBlue, 16);
+            cabCard.Controls.Add(warnIcon); FaIcons.SetPicture(warnIcon, Fa.Bell, ColBlue, 16);
             Label warnLbl = new Label(); warnLbl.Text = "Напомнить за (дн.):"; warnLbl.Font = FontMain;
             warnLbl.ForeColor = ColText; warnLbl.Location = new Point(368, 32); warnLbl.Size = new Size(120, 22); cabCard.Controls.Add(warnLbl);
             numWarn = new NumericUpDown(); numWarn.Minimum = 1; numWarn.Maximum = 30; numWarn.Value = 3;
             numWarn.Location = new Point(492, 30); numWarn.Size = new Size(50, 22); cabCard.Controls.Add(numWarn);
 
             Button btnSave = MakeBtn("Сохранить", ColAccent, Color.White, 12, 62, 130, 30, cabCard);
-            FaIcons.Set(btnSave, '\uF0C7', Color.White, 14);
+            FaIcons.Set(btnSave, Fa.Save, Color.White, 14);
             btnSave.Click += OnSaveClick;
             Button btnCheck = MakeBtn("Проверить", ColBlue, Color.White, 150, 62, 130, 30, cabCard);
-            FaIcons.Set(btnCheck, '\uF002', Color.White, 14);
+            FaIcons.Set(btnCheck, Fa.Search, Color.White, 14);
             btnCheck.Click += delegate { StartCabinetRefresh(); };
             Button btnOpen = MakeBtn("Открыть кабинет", ColBlue, Color.White, 288, 62, 170, 30, cabCard);
-            FaIcons.Set(btnOpen, '\uF08E', Color.White, 14);
+            FaIcons.Set(btnOpen, Fa.External, Color.White, 14);
             btnOpen.Click += OnOpenCabinet;
 
             chkAutostart = new CheckBox(); chkAutostart.Text = "Автозапуск при включении компьютера";
@@ -270,10 +270,10 @@ namespace NorvaNex
             cabCard.Controls.Add(chkStartMin);
 
             Panel stateCard = MakeCard(pageMain, mx, 144, mw, 132, "Состояние");
-            lblName = MakeRow(stateCard, '\uF007', ColAccent, 30).Text;
-            lblDate = MakeRow(stateCard, '\uF073', ColBlue, 52).Text;
-            lblLeft = MakeRow(stateCard, '\uF252', ColBlue, 74).Text;
-            lblInet = MakeRow(stateCard, '\uF011', ColGray, 96).Text;
+            lblName = MakeRow(stateCard, Fa.User, ColAccent, 30).Text;
+            lblDate = MakeRow(stateCard, Fa.Calendar, ColBlue, 52).Text;
+            lblLeft = MakeRow(stateCard, Fa.Hourglass, ColBlue, 74).Text;
+            lblInet = MakeRow(stateCard, Fa.Power, ColGray, 96).Text;
 
             // --- рекламный блок семейного портала (внизу вкладки Кабинет) ---
             MakePromo(pageMain);
@@ -414,7 +414,7 @@ namespace NorvaNex
             int mx = 6, mw = 612;
 
             Panel pingCard = MakeCard(pagePing, mx, 8, mw, 140, "Пинг узлов (каждые 5 мин)");
-            char[] nodeIcons = new char[] { '\uF108', '\uF0AC', '\uF0AC' };
+            char[] nodeIcons = new char[] { Fa.Desktop, Fa.Globe, Fa.Globe };
             for (int i = 0; i < AppConsts.Nodes.Length; i++)
             {
                 string nid = AppConsts.Nodes[i];
@@ -442,7 +442,7 @@ namespace NorvaNex
                 pingLabels[nid] = v;
             }
             Button btnPingOk = MakeBtn("Проверить сейчас", ColAccent, Color.White, 12, 100, 170, 30, pingCard);
-            FaIcons.Set(btnPingOk, '\uF0E7', Color.White, 14);
+            FaIcons.Set(btnPingOk, Fa.Bolt, Color.White, 14);
             btnPingOk.Click += delegate
             {
                 ThreadPool.QueueUserWorkItem(delegate(object st) { try { OnPingTick(); } catch { } });
@@ -467,13 +467,13 @@ namespace NorvaNex
             logCard.Controls.Add(txtLog);
 
             Button btnRefreshLog = MakeBtn("Обновить лог", ColBlue, Color.White, 12, 120, 130, 28, logCard);
-            FaIcons.Set(btnRefreshLog, '\uF021', Color.White, 13);
+            FaIcons.Set(btnRefreshLog, Fa.Refresh, Color.White, 13);
             btnRefreshLog.Click += delegate { RefreshLogView(); };
             Button btnOpenLogFile = MakeBtn("Открыть файл", ColBlue, Color.White, 150, 120, 130, 28, logCard);
-            FaIcons.Set(btnOpenLogFile, '\uF07C', Color.White, 13);
+            FaIcons.Set(btnOpenLogFile, Fa.FolderOpen, Color.White, 13);
             btnOpenLogFile.Click += OnOpenLog;
             Button btnClearLog = MakeBtn("Очистить", ColBlue, Color.White, 288, 120, 110, 28, logCard);
-            FaIcons.Set(btnClearLog, '\uF014', Color.White, 13);
+            FaIcons.Set(btnClearLog, Fa.Trash, Color.White, 13);
             btnClearLog.Click += OnClearLog;
 
             Panel footer = new Panel();
@@ -514,7 +514,7 @@ namespace NorvaNex
             btnExit.Size = new Size(84, 26);
             btnExit.Cursor = Cursors.Hand;
             footer.Controls.Add(btnExit);
-            FaIcons.Set(btnExit, '\uF011', Color.White, 12);
+            FaIcons.Set(btnExit, Fa.Power, Color.White, 12);
             btnExit.Click += delegate
             {
                 forceExit = true;
@@ -856,7 +856,7 @@ namespace NorvaNex
                         }
                         if (pingIcons.ContainsKey(nodeId))
                         {
-                            FaIcons.SetPicture(pingIcons[nodeId], msVal.HasValue ? '\uF058' : '\uF057',
+                            FaIcons.SetPicture(pingIcons[nodeId], msVal.HasValue ? Fa.Check : Fa.Times,
                                 msVal.HasValue ? ColAccent : ColRed, 16);
                         }
                         lblLastPing.Text = "Последняя проверка: " + DateTime.Now.ToString("HH:mm:ss");
