@@ -150,7 +150,7 @@ namespace NorvaNex
         }
 
         private static string Wv2TestLog = Path.Combine(Path.GetTempPath(), "bg_wv2test.txt");
-        private static void WT(string s)
+        private static void WriteWv2Log(string s)
         {
             try { File.AppendAllText(Wv2TestLog, s + "\r\n", System.Text.Encoding.UTF8); } catch { }
             try { Console.WriteLine(s); } catch { }
@@ -164,12 +164,12 @@ namespace NorvaNex
         {
             try { File.WriteAllText(Wv2TestLog, "", System.Text.Encoding.UTF8); } catch { }
             bool ok = Wv2.Init();
-            WT("wv2 init=" + ok + " err=" + Wv2.Error);
+            WriteWv2Log("wv2 init=" + ok + " err=" + Wv2.Error);
             if (!ok) return 2;
-            return Wv2SelfTest2();
+            return Wv2NavigationSelfTest();
         }
 
-        private static int Wv2SelfTest2()
+        private static int Wv2NavigationSelfTest()
         {
             int code = 9;
             try
@@ -179,8 +179,8 @@ namespace NorvaNex
                 host.StartPosition = FormStartPosition.Manual;
                 // Placed off-screen so the window stays out of sight but is still shown, which
                 // raises Shown and lets the browser load.
-                host.Location = new System.Drawing.Point(-32000, -32000);
-                host.Size = new System.Drawing.Size(1024, 768);
+                host.Location = new Point(-32000, -32000);
+                host.Size = new Size(1024, 768);
                 Microsoft.Web.WebView2.WinForms.WebView2 wv = new Microsoft.Web.WebView2.WinForms.WebView2();
                 wv.Dock = DockStyle.Fill;
                 host.Controls.Add(wv);
@@ -189,7 +189,7 @@ namespace NorvaNex
                 wd.Interval = 60000;
                 wd.Tick += delegate
                 {
-                    WT("wv2 TIMEOUT");
+                    WriteWv2Log("wv2 TIMEOUT");
                     code = 6;
                     Application.Exit();
                 };
@@ -203,48 +203,38 @@ namespace NorvaNex
                         string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JalreLix", "EBWebView");
                         var env = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, folder, null);
                         await wv.EnsureCoreWebView2Async(env);
-                        WT("wv2 environment OK");
+                        WriteWv2Log("wv2 environment OK");
                         // The handler is attached before Navigate, so the first completion is not
                         // missed.
                         wv.CoreWebView2.NavigationCompleted += async delegate(object s2, Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs e2)
                         {
-                            WT("wv2 nav ok=" + e2.IsSuccess + " status=" + e2.WebErrorStatus);
+                            WriteWv2Log("wv2 nav ok=" + e2.IsSuccess + " status=" + e2.WebErrorStatus);
                             if (!e2.IsSuccess) { code = 3; Application.Exit(); return; }
                             try
                             {
                                 string title = await wv.CoreWebView2.ExecuteScriptAsync("document.title");
-                                WT("wv2 title=" + title);
+                                WriteWv2Log("wv2 title=" + title);
                                 // An exact label match is tried first. A loose match is accepted
                                 // only on texts under 40 characters, so large containers whose
                                 // text merely includes the word are skipped.
-                                const string JS_SELFTEST =
-                                    "(function(){ try{" +
-                                    "  var list=document.querySelectorAll('button,a,[role=button]');" +
-                                    "  var exact=/^(измерить|начать проверку|проверить|начать)$/i;" +
-                                    "  var loose=/измер|провер/i;" +
-                                    "  var i,t,best=null;" +
-                                    "  for(i=0;i<list.length;i++){t=(list[i].textContent||'').replace(/\\s+/g,' ').trim();if(exact.test(t)){best=list[i];break;}}" +
-                                    "  if(!best){for(i=0;i<list.length;i++){t=(list[i].textContent||'').replace(/\\s+/g,' ').trim();if(t.length<40&&loose.test(t)){best=list[i];break;}}}" +
-                                    "  if(best){best.click();return 'ok';}" +
-                                    "  return 'not-found'; }catch(e){return 'err:'+(e&&e.message?e.message:e);}})()";
-                                string m = await wv.CoreWebView2.ExecuteScriptAsync(JS_SELFTEST);
-                                WT("wv2 measure=" + m);
+                                string m = await wv.CoreWebView2.ExecuteScriptAsync(SpeedTab.MeasureJs);
+                                WriteWv2Log("wv2 measure=" + m);
                                 // ExecuteScriptAsync returns the result JSON-encoded, so the
                                 // string ok arrives with its quotes.
                                 code = (m == "\"ok\"") ? 0 : 4;
                             }
-                            catch (Exception jsEx) { WT("wv2 js EX " + jsEx.Message); code = 5; }
+                            catch (Exception jsEx) { WriteWv2Log("wv2 js EX " + jsEx.Message); code = 5; }
                             Application.Exit();
                         };
                         wv.CoreWebView2.Navigate("https://yandex.ru/internet");
                     }
-                    catch (Exception ex) { WT("wv2 EX " + ex); code = 2; Application.Exit(); }
+                    catch (Exception ex) { WriteWv2Log("wv2 EX " + ex); code = 2; Application.Exit(); }
                 };
                 Application.Run(host);
                 wd.Stop();
             }
-            catch (Exception ex2) { WT("wv2 outer EX " + ex2.Message); code = 7; }
-            WT("wv2 test code=" + code);
+            catch (Exception ex2) { WriteWv2Log("wv2 outer EX " + ex2.Message); code = 7; }
+            WriteWv2Log("wv2 test code=" + code);
             return code;
         }
 
@@ -255,18 +245,18 @@ namespace NorvaNex
         {
             string outPath = Path.Combine(Path.GetTempPath(), "bg_uitest.png");
             string logPath = Path.Combine(Path.GetTempPath(), "bg_uitest.txt");
-            Action<string> UT = delegate(string s) { try { File.AppendAllText(logPath, s + "\r\n", System.Text.Encoding.UTF8); } catch { } try { Console.WriteLine(s); } catch { } };
+            Action<string> log = delegate(string s) { try { File.AppendAllText(logPath, s + "\r\n", System.Text.Encoding.UTF8); } catch { } try { Console.WriteLine(s); } catch { } };
             try { File.WriteAllText(logPath, "", System.Text.Encoding.UTF8); } catch { }
             try { File.Delete(outPath); } catch { }
             int rc = 12;
             try
             {
-                Form f = new MainForm(false);
+                MainForm f = new MainForm(false);
                 f.ShowInTaskbar = false;
                 f.StartPosition = FormStartPosition.Manual;
-                f.Location = new System.Drawing.Point(-40000, -40000);
+                f.Location = new Point(-40000, -40000);
                 f.Show();
-                UT("ui: form " + f.Width + "x" + f.Height);
+                log("ui: form " + f.Width + "x" + f.Height);
                 System.Windows.Forms.Timer t = new System.Windows.Forms.Timer();
                 // The 4 s delay gives the form time to lay out and load before the capture.
                 t.Interval = 4000;
@@ -277,13 +267,13 @@ namespace NorvaNex
                     {
                         using (Bitmap bmp = new Bitmap(f.Width, f.Height))
                         {
-                            f.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height));
+                            f.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
                             bmp.Save(outPath, System.Drawing.Imaging.ImageFormat.Png);
                         }
-                        rc = 0; UT("ui: saved " + outPath);
+                        rc = 0; log("ui: saved " + outPath);
                     }
-                    catch (Exception ex) { UT("ui: EX " + ex.Message); rc = 13; }
-                    try { ((MainForm)(object)f).ForceClose(); } catch { Application.Exit(); }
+                    catch (Exception ex) { log("ui: EX " + ex.Message); rc = 13; }
+                    try { f.ForceClose(); } catch { Application.Exit(); }
                 };
                 t.Start();
                 System.Windows.Forms.Timer wd = new System.Windows.Forms.Timer();
@@ -291,16 +281,16 @@ namespace NorvaNex
                 wd.Tick += delegate
                 {
                     wd.Stop();
-                    UT("ui: TIMEOUT");
+                    log("ui: TIMEOUT");
                     rc = 14;
-                    try { ((MainForm)(object)f).ForceClose(); } catch { Application.Exit(); }
+                    try { f.ForceClose(); } catch { Application.Exit(); }
                 };
                 wd.Start();
                 Application.Run(f);
                 t.Stop(); wd.Stop();
             }
-            catch (Exception ex) { UT("ui: outer EX " + ex); rc = 15; }
-            UT("ui test code=" + rc);
+            catch (Exception ex) { log("ui: outer EX " + ex); rc = 15; }
+            log("ui test code=" + rc);
             return rc;
         }
 
@@ -311,19 +301,19 @@ namespace NorvaNex
         private static int NetSelfTest()
         {
             string logPath = Path.Combine(Path.GetTempPath(), "bg_nettest.txt");
-            Action<string> NT = delegate(string s) { try { File.AppendAllText(logPath, s + "\r\n", System.Text.Encoding.UTF8); } catch { } try { Console.WriteLine(s); } catch { } };
+            Action<string> log = delegate(string s) { try { File.AppendAllText(logPath, s + "\r\n", System.Text.Encoding.UTF8); } catch { } try { Console.WriteLine(s); } catch { } };
             try { File.WriteAllText(logPath, "", System.Text.Encoding.UTF8); } catch { }
             try
             {
                 Form host = new Form();
                 host.ShowInTaskbar = false;
                 host.StartPosition = FormStartPosition.Manual;
-                host.Location = new System.Drawing.Point(-32000, -32000);
-                host.Size = new System.Drawing.Size(652, 780);
-                System.Windows.Forms.TabControl tabs = new System.Windows.Forms.TabControl();
+                host.Location = new Point(-32000, -32000);
+                host.Size = new Size(652, 780);
+                TabControl tabs = new TabControl();
                 tabs.Dock = DockStyle.Fill;
                 host.Controls.Add(tabs);
-                System.Windows.Forms.TabPage tp = new System.Windows.Forms.TabPage("Сеть");
+                TabPage tp = new TabPage("Сеть");
                 tabs.TabPages.Add(tp);
                 NetManager.MainForm nm = new NetManager.MainForm(false, false, true);
                 // A Form must have TopLevel false before it can be placed inside another control,
@@ -333,7 +323,7 @@ namespace NorvaNex
                 nm.StartPosition = FormStartPosition.Manual;
                 tp.Controls.Add(nm);
                 nm.Show();
-                NT("net-embed: created " + nm.Width + "x" + nm.Height);
+                log("net-embed: created " + nm.Width + "x" + nm.Height);
                 int rc = 9;
                 System.Windows.Forms.Timer t = new System.Windows.Forms.Timer();
                 t.Interval = 5000;
@@ -341,7 +331,7 @@ namespace NorvaNex
                 {
                     t.Stop();
                     try { nm.PrepareShutdown(); rc = 0; }
-                    catch (Exception ex) { NT("net-embed: shutdown EX " + ex.Message); rc = 10; }
+                    catch (Exception ex) { log("net-embed: shutdown EX " + ex.Message); rc = 10; }
                     Application.Exit();
                 };
                 t.Start();
@@ -351,10 +341,10 @@ namespace NorvaNex
                 wd.Start();
                 Application.Run(host);
                 t.Stop(); wd.Stop();
-                NT("net-embed test code=" + rc);
+                log("net-embed test code=" + rc);
                 return rc;
             }
-            catch (Exception ex) { NT("net-embed EX " + ex); NT("net-embed test code=8"); return 8; }
+            catch (Exception ex) { log("net-embed EX " + ex); log("net-embed test code=8"); return 8; }
         }
 
         [STAThread]
@@ -515,7 +505,6 @@ namespace NorvaNex
                  EventWaitHandle ev = showEvent;
                 (new Thread(delegate()
                 {
-                    MethodInvoker mi = null;
                     while (true)
                     {
                         // A failed wait, such as on a disposed handle, ends the listener loop.
@@ -523,10 +512,9 @@ namespace NorvaNex
                         try
                         {
                             // BeginInvoke runs OnTrayShow on the UI thread without blocking this
-                            // thread. The delegate is built once and reused. A failed call, for
-                            // example before the form has a handle, is dropped and the loop waits
-                            // for the next signal.
-                            form.BeginInvoke((Delegate)(mi ?? (mi = delegate { form.OnTrayShow(); })));
+                            // thread. A failed call, for example before the form has a handle, is
+                            // dropped and the loop waits for the next signal.
+                            form.BeginInvoke((MethodInvoker)delegate { form.OnTrayShow(); });
                         }
                         catch { }
                     }
