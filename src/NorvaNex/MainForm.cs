@@ -64,7 +64,7 @@ namespace NorvaNex
         {
             this.startedMinimized = minimized;
             BuildUi();
-            BuildUi2();
+            BuildTabsFooterAndTray();
             LoadSettingsState();
             RefreshLogView();
             if (minimized || (chkStartMin.Checked && settingsExisted && !Program.ElevRestart))
@@ -185,13 +185,13 @@ namespace NorvaNex
             header.Controls.Add(hicon);
             FaIcons.SetPicture(hicon, Fa.Wifi, Color.White, 28);
 
-            Label header_lbl = new Label();
-            header_lbl.Text = "bg.alvario.ru — диагностика интернета";
-            header_lbl.Font = new Font("Segoe UI", 13f, FontStyle.Bold);
-            header_lbl.ForeColor = Color.White;
-            header_lbl.Location = new Point(48, 12);
-            header_lbl.Size = new Size(520, 28);
-            header.Controls.Add(header_lbl);
+            Label headerLbl = new Label();
+            headerLbl.Text = "bg.alvario.ru — диагностика интернета";
+            headerLbl.Font = new Font("Segoe UI", 13f, FontStyle.Bold);
+            headerLbl.ForeColor = Color.White;
+            headerLbl.Location = new Point(48, 12);
+            headerLbl.Size = new Size(520, 28);
+            header.Controls.Add(headerLbl);
 
             Button updBtn = new Button();
             updBtn.Text = "…";
@@ -327,8 +327,8 @@ namespace NorvaNex
             promo.Controls.Add(logo);
             try
             {
-                Stream ls = Assembly.GetExecutingAssembly().GetManifestResourceStream("NorvaNex.q74logo.png");
-                using (ls) { if (ls != null) logo.Image = Image.FromStream(ls); }
+                using (Stream ls = Assembly.GetExecutingAssembly().GetManifestResourceStream("NorvaNex.q74logo.png"))
+                    if (ls != null) logo.Image = Image.FromStream(ls);
             }
             catch { }
 
@@ -409,7 +409,7 @@ namespace NorvaNex
             return p;
         }
 
-        void BuildUi2()
+        void BuildTabsFooterAndTray()
         {
             int mx = 6, mw = 612;
 
@@ -441,9 +441,9 @@ namespace NorvaNex
                 pingCard.Controls.Add(v);
                 pingLabels[nid] = v;
             }
-            Button btnPingOk = MakeBtn("Проверить сейчас", ColAccent, Color.White, 12, 100, 170, 30, pingCard);
-            FaIcons.Set(btnPingOk, Fa.Bolt, Color.White, 14);
-            btnPingOk.Click += delegate
+            Button btnPingNow = MakeBtn("Проверить сейчас", ColAccent, Color.White, 12, 100, 170, 30, pingCard);
+            FaIcons.Set(btnPingNow, Fa.Bolt, Color.White, 14);
+            btnPingNow.Click += delegate
             {
                 ThreadPool.QueueUserWorkItem(delegate(object st) { try { OnPingTick(); } catch { } });
             };
@@ -488,13 +488,13 @@ namespace NorvaNex
             sitelink.Size = new Size(110, 18);
             sitelink.LinkClicked += delegate { try { Process.Start("https://bg.alvario.ru/"); } catch { } };
             footer.Controls.Add(sitelink);
-            Label veLabel = new Label();
-            veLabel.Text = "v" + AppConsts.Version;
-            veLabel.Font = FontSmall;
-            veLabel.ForeColor = ColTextLight;
-            veLabel.Location = new Point(128, 7);
-            veLabel.Size = new Size(60, 16);
-            footer.Controls.Add(veLabel);
+            Label versionLabel = new Label();
+            versionLabel.Text = "v" + AppConsts.Version;
+            versionLabel.Font = FontSmall;
+            versionLabel.ForeColor = ColTextLight;
+            versionLabel.Location = new Point(128, 7);
+            versionLabel.Size = new Size(60, 16);
+            footer.Controls.Add(versionLabel);
             lblUpd = new Label();
             lblUpd.Text = "Проверка обновлений...";
             lblUpd.Font = FontSmall;
@@ -691,11 +691,11 @@ namespace NorvaNex
             if (s.ContainsKey("startmin")) chkStartMin.Checked = (s["startmin"] == "1");
             if (s.ContainsKey("tray")) chkTray.Checked = (s["tray"] != "0");
             else chkTray.Checked = true;
-            bool ok = !s.ContainsKey("autostart") || s["autostart"] != "0";
+            bool autostartOn = !s.ContainsKey("autostart") || s["autostart"] != "0";
             chkAutostart.CheckedChanged -= this.OnAutostartChanged;
-            chkAutostart.Checked = ok;
+            chkAutostart.Checked = autostartOn;
             chkAutostart.CheckedChanged += this.OnAutostartChanged;
-            try { SetAutostart(ok); } catch { }
+            try { SetAutostart(autostartOn); } catch { }
         }
 
         bool SaveSettingsState()
@@ -842,33 +842,29 @@ namespace NorvaNex
                     }
                     catch { }
                 }
-                string nodeId = node;
-                int? msVal = ms;
                 try
                 {
-                    MethodInvoker upd = delegate
+                    BeginInvoke((MethodInvoker)delegate
                     {
-                        if (pingLabels.ContainsKey(nodeId))
+                        if (pingLabels.ContainsKey(node))
                         {
-                            Label l = pingLabels[nodeId];
-                            l.Text = msVal.HasValue ? (msVal.Value.ToString() + " мс") : "timeout (mtr в логе)";
-                            l.ForeColor = msVal.HasValue ? ColAccent : ColRed;
+                            Label l = pingLabels[node];
+                            l.Text = ms.HasValue ? (ms.Value.ToString() + " мс") : "timeout (mtr в логе)";
+                            l.ForeColor = ms.HasValue ? ColAccent : ColRed;
                         }
-                        if (pingIcons.ContainsKey(nodeId))
+                        if (pingIcons.ContainsKey(node))
                         {
-                            FaIcons.SetPicture(pingIcons[nodeId], msVal.HasValue ? Fa.Check : Fa.Times,
-                                msVal.HasValue ? ColAccent : ColRed, 16);
+                            FaIcons.SetPicture(pingIcons[node], ms.HasValue ? Fa.Check : Fa.Times,
+                                ms.HasValue ? ColAccent : ColRed, 16);
                         }
                         lblLastPing.Text = "Последняя проверка: " + DateTime.Now.ToString("HH:mm:ss");
-                    };
-                    BeginInvoke(upd);
+                    });
                 }
                 catch { }
             }
             try
             {
-                MethodInvoker logUpd = delegate { RefreshLogView(); };
-                BeginInvoke(logUpd);
+                BeginInvoke((MethodInvoker)delegate { RefreshLogView(); });
             }
             catch { }
         }
@@ -927,15 +923,9 @@ namespace NorvaNex
 
         void SetLabel(Label l, string text)
         {
-            MethodInvoker f = null;
             try
             {
-                if (InvokeRequired)
-                {
-                    if (f == null)
-                        f = delegate { l.Text = text; };
-                    BeginInvoke(f);
-                }
+                if (InvokeRequired) BeginInvoke((MethodInvoker)delegate { l.Text = text; });
                 else l.Text = text;
             }
             catch { }
@@ -943,17 +933,14 @@ namespace NorvaNex
 
         void NotifySoon(int days, string toDate, bool demo)
         {
-            MethodInvoker f = null;
             string prefix = demo ? "Демо: " : "";
             try
             {
-                if (f == null)
-                    f = delegate
-                    {
-                        MessageBox.Show(this, prefix + "До отключения интернета осталось " + days + " дн. (до " + toDate + ").\nПополните баланс в кабинете.",
-                            AppConsts.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    };
-                BeginInvoke(f);
+                BeginInvoke((MethodInvoker)delegate
+                {
+                    MessageBox.Show(this, prefix + "До отключения интернета осталось " + days + " дн. (до " + toDate + ").\nПополните баланс в кабинете.",
+                        AppConsts.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                });
             }
             catch { }
             try
@@ -1053,7 +1040,7 @@ namespace NorvaNex
             string pass = txtPass.Text;
             if (ip.Length == 0 || pass.Length == 0)
             {
-                try { Process.Start(site.TrimEnd(new char[] { '/' }) + "/"); }
+                try { Process.Start(site.TrimEnd('/') + "/"); }
                 catch (Exception ex) { MessageBox.Show(this, ex.Message, AppConsts.AppTitle); }
                 return;
             }
@@ -1062,9 +1049,8 @@ namespace NorvaNex
                 {
                     string url = RequestCabinetToken(site, ip, pass);
                     try { Process.Start(url); }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        Exception ex = ex2;
                         BeginInvoke((MethodInvoker)delegate { MessageBox.Show(this, ex.Message, AppConsts.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error); });
                     }
                 }
@@ -1075,7 +1061,7 @@ namespace NorvaNex
                             AppConsts.AppTitle, MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
                         if (dr == DialogResult.Yes)
                         {
-                            try { Process.Start(site.TrimEnd(new char[] { '/' }) + "/"); } catch { }
+                            try { Process.Start(site.TrimEnd('/') + "/"); } catch { }
                         }
                     });
                 }
@@ -1092,7 +1078,7 @@ namespace NorvaNex
 
             string body = "user=" + Uri.EscapeDataString(ip) + "&pass=" + Uri.EscapeDataString(pass);
             byte[] data = Encoding.UTF8.GetBytes(body);
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(site.TrimEnd(new char[] { '/' }) + "/cabinet_token.php");
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(site.TrimEnd('/') + "/cabinet_token.php");
             req.Method = "POST";
             req.ContentType = "application/x-www-form-urlencoded";
             req.ContentLength = data.Length;
@@ -1158,15 +1144,14 @@ namespace NorvaNex
                             AppUpdater.ClearPending();
                         else
                         {
-                            string pw = pending;
                             BeginInvoke((MethodInvoker)delegate {
-                                MessageBox.Show(this, "Обновление до " + pw + " не применилось.",
+                                MessageBox.Show(this, "Обновление до " + pending + " не применилось.",
                                     AppConsts.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             });
                             AppUpdater.ClearPending();
                         }
                     }
-                    AppUpdater.RemoteInfo ri = AppUpdater.FetchRemote(CabinetSite().TrimEnd(new char[] { '/' }) + "/netdiag/version.json");
+                    AppUpdater.RemoteInfo ri = AppUpdater.FetchRemote(CabinetSite().TrimEnd('/') + "/netdiag/version.json");
                     if (ri.Version.Length == 0)
                     {
                         SetUpd("Проверка не удалась");
@@ -1180,12 +1165,11 @@ namespace NorvaNex
                         updateChecking = false;
                         return;
                     }
-                    string exeUrl = ri.Url.Length > 0 ? ri.Url : CabinetSite().TrimEnd(new char[] { '/' }) + "/netdiag/bg.alvario.ru.exe";
+                    string exeUrl = ri.Url.Length > 0 ? ri.Url : CabinetSite().TrimEnd('/') + "/netdiag/bg.alvario.ru.exe";
                     string newVer = ri.Version;
-                    string cl = ri.Changelog;
                     BeginInvoke((MethodInvoker)delegate {
                         DialogResult dr = MessageBox.Show(this,
-                            "Доступна новая версия " + newVer + " (у вас " + AppConsts.Version + ").\n" + cl + "\n\nСкачать и обновиться?",
+                            "Доступна новая версия " + newVer + " (у вас " + AppConsts.Version + ").\n" + ri.Changelog + "\n\nСкачать и обновиться?",
                             "Обновление", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                         if (dr == DialogResult.Yes)
                             DoUpdate(exeUrl, newVer);
@@ -1204,14 +1188,9 @@ namespace NorvaNex
 
         void SetUpd(string text)
         {
-            MethodInvoker f = null;
             try
             {
-                if (InvokeRequired)
-                {
-                    if (f == null) f = delegate { lblUpd.Text = text; };
-                    BeginInvoke(f);
-                }
+                if (InvokeRequired) BeginInvoke((MethodInvoker)delegate { lblUpd.Text = text; });
                 else lblUpd.Text = text;
             }
             catch { }
@@ -1231,26 +1210,23 @@ namespace NorvaNex
                     if (got.Length > 0 && AppUpdater.CompareVersions(got, AppConsts.Version) <= 0)
                     {
                         try { File.Delete(newFile); } catch { }
-                        MethodInvoker bad = delegate {
+                        BeginInvoke((MethodInvoker)delegate {
                             MessageBox.Show(this, "Скачанный файл версии " + got + " — обновление отменено.",
                                 AppConsts.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             SetUpd("Обновление отменено");
-                        };
-                        BeginInvoke(bad);
+                        });
                         return;
                     }
                     AppUpdater.WritePending(newVer);
                     bool minimized = (WindowState == FormWindowState.Minimized || !Visible);
-                    MethodInvoker mm = delegate {
+                    BeginInvoke((MethodInvoker)delegate {
                         try { tray.ShowBalloonTip(5000, AppConsts.AppTitle, "Скачана версия " + newVer + ". Перезапускаю программу…", ToolTipIcon.Info); } catch { }
-                    };
-                    BeginInvoke(mm);
+                    });
                     AppUpdater.ApplyUpdate(newFile, Application.ExecutablePath, minimized);
-                    MethodInvoker closeApp = delegate {
+                    BeginInvoke((MethodInvoker)delegate {
                         forceExit = true;
                         Application.Exit();
-                    };
-                    BeginInvoke(closeApp);
+                    });
                 }
                 catch (Exception ex)
                 {
