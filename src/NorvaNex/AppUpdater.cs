@@ -49,8 +49,7 @@ namespace NorvaNex
             {
                 s = s.Substring(1);
             }
-            string[] arr = s.Split('.');
-            foreach (string part in arr)
+            foreach (string part in s.Split('.'))
             {
                 int num = 0;
                 int k = 0;
@@ -76,9 +75,9 @@ namespace NorvaNex
                 return "";
             }
             string[] lines = body.Split('\r', '\n');
-            foreach (string line0 in lines)
+            foreach (string line in lines)
             {
-                string s = line0.Trim();
+                string s = line.Trim();
                 if (s.Length == 0)
                 {
                     continue;
@@ -256,7 +255,7 @@ namespace NorvaNex
             catch
             {
             }
-            System.IO.File.Move(tempPath, destPath);
+            File.Move(tempPath, destPath);
         }
 
         // Состояние "Загружено ожидает применения" — чтобы после перезапуска не качать снова.
@@ -372,7 +371,7 @@ namespace NorvaNex
             var psi = new ProcessStartInfo();
             psi.FileName = newExePath;
             psi.Arguments = "--apply-update " + pid.ToString() + " \"" + currentExePath + "\""
-                + (startMinimized ? " /minimized" : "");
+                + (startMinimized ? " " + AppConsts.MinimizedArg : "");
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;
             psi.WindowStyle = ProcessWindowStyle.Hidden;
@@ -512,7 +511,7 @@ namespace NorvaNex
                         psi.FileName = destExe;
                         if (startMin)
                         {
-                            psi.Arguments = "/minimized";
+                            psi.Arguments = AppConsts.MinimizedArg;
                         }
                         psi.UseShellExecute = false;
                         Process.Start(psi);

@@ -163,10 +163,9 @@ namespace NorvaNex
                 autoRan = true;
                 string r = await web.CoreWebView2.ExecuteScriptAsync(MeasureJs);
                 // r приходит JSON-строкой ("\"ok\"" или "\"not-found\"").
-                string res = r;
                 // Any other result, including "not-found" or an "err:" text from the script,
                 // leaves the measurement to the user.
-                if (res == "\"ok\"")
+                if (r == "\"ok\"")
                     SetStatus("Замер скорости запущен — результат появится на странице.");
                 else
                     SetStatus("Страница открыта. Нажмите «Измерить», чтобы проверить скорость.");
