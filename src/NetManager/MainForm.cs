@@ -3,7 +3,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
-using System.Management;
 using System.Diagnostics;
 using System.Collections.Generic;
 using System.Net.NetworkInformation;
@@ -751,29 +750,27 @@ namespace NetManager
                 _settings.Save();
             }
             SetStatus("Применяю профиль «" + p.Name + "»…", Color.FromArgb(0, 92, 190));
-            // This local copy is what the worker uses; the worker never reads controls.
-            var prf = p;
             ThreadPool.QueueUserWorkItem(delegate
             {
                 string err;
                 // This runs off the UI thread. The result comes back through BeginInvoke, which
                 // needs the form's handle; a form closed meanwhile drops it.
-                bool ok = NetUtil.ApplyProfile(prf, out err);
+                bool ok = NetUtil.ApplyProfile(p, out err);
                 try
                 {
                     BeginInvoke((MethodInvoker)delegate
                 {
                     if (ok)
                     {
-                        Logger.Write("Профиль «" + prf.Name + "» применён к интерфейсу " + prf.Interface + ".");
-                        SetStatus("Профиль «" + prf.Name + "» применён.", Color.FromArgb(20, 130, 60));
+                        Logger.Write("Профиль «" + p.Name + "» применён к интерфейсу " + p.Interface + ".");
+                        SetStatus("Профиль «" + p.Name + "» применён.", Color.FromArgb(20, 130, 60));
                         // After success the fields are reloaded from the system, so they show what
                         // actually took effect.
                         UpdateCurrentConfigLabel();
                     }
                     else
                     {
-                        Logger.Write("Ошибка применения профиля «" + prf.Name + "»: " + err);
+                        Logger.Write("Ошибка применения профиля «" + p.Name + "»: " + err);
                         SetStatus("Ошибка: " + err, Color.Red);
                     }
                 });
@@ -1079,7 +1076,7 @@ namespace NetManager
             _lstHops.View = View.Details;
             _lstHops.FullRowSelect = true;
             _lstHops.GridLines = false;
-            _lstHopesFix();
+            StyleHopList();
             _lstHops.Columns.Add("№", 34, HorizontalAlignment.Left);
             _lstHops.Columns.Add("Адрес", 140, HorizontalAlignment.Left);
             _lstHops.Columns.Add("Имя хоста", 130, HorizontalAlignment.Left);
@@ -1098,7 +1095,7 @@ namespace NetManager
             return page;
         }
 
-        private void _lstHopesFix()
+        private void StyleHopList()
         {
             _lstHops.BorderStyle = BorderStyle.FixedSingle;
             _lstHops.HideSelection = false;
@@ -1259,7 +1256,7 @@ namespace NetManager
             _btnSearchClear.Location = new Point(218, 79);
             _btnSearchClear.Size = new Size(22, 23);
             _btnSearchClear.TabStop = false;
-            _btnSearchClear.Paint += delegate(object sender2, PaintEventArgs pe)
+            _btnSearchClear.Paint += delegate(object sender, PaintEventArgs pe)
             {
                 // The cross is greyed out when the box is empty. UpdateSearchClear invalidates it
                 // on every text change so the colour follows.
@@ -1993,7 +1990,7 @@ namespace NetManager
             {
                 try
                 {
-                    string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NetManager");
+                    string dir = AppSettings.DirectoryPath;
                     // Created first so Process.Start always has an existing folder to open.
                     Directory.CreateDirectory(dir);
                     Process.Start(dir);
@@ -2020,8 +2017,7 @@ namespace NetManager
             {
                 // NotifyIcon.Text rejects text longer than 63 characters on .NET Framework. 60
                 // characters plus "…" makes 61 and stays under it.
-                string shortText = text.Length > 60 ? text.Substring(0, 60) + "…" : text;
-                _tray.Text = shortText;
+                _tray.Text = text.Length > 60 ? text.Substring(0, 60) + "…" : text;
             }
             catch { }
         }
@@ -2135,14 +2131,14 @@ namespace NetManager
                 ver.Location = new Point(17, 48); ver.AutoSize = true;
                 ver.ForeColor = Color.FromArgb(90, 90, 90);
                 f.Controls.Add(ver);
-                var d = new Label();
-                d.Location = new Point(16, 76); d.Size = new Size(368, 58);
-                d.Text = "Управление настройками сети Windows без выхода из программы: быстрая смена профилей IP/DNS, встроенный MTR с графиком, управление Wi-Fi сетями и пинг-мониторинг узлов с уведомлениями.";
-                f.Controls.Add(d);
-                var a1 = new Label();
-                a1.Text = "Автор проекта: Студия Пример";
-                a1.Location = new Point(16, 142); a1.AutoSize = true;
-                f.Controls.Add(a1);
+                var desc = new Label();
+                desc.Location = new Point(16, 76); desc.Size = new Size(368, 58);
+                desc.Text = "Управление настройками сети Windows без выхода из программы: быстрая смена профилей IP/DNS, встроенный MTR с графиком, управление Wi-Fi сетями и пинг-мониторинг узлов с уведомлениями.";
+                f.Controls.Add(desc);
+                var author = new Label();
+                author.Text = "Автор проекта: Студия Пример";
+                author.Location = new Point(16, 142); author.AutoSize = true;
+                f.Controls.Add(author);
                 var link = new LinkLabel();
                 link.Text = "https://author.example";
                 link.Location = new Point(16, 166); link.AutoSize = true;
@@ -2230,7 +2226,7 @@ namespace NetManager
         {
             try
             {
-                using (RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(
                     "Software\\Microsoft\\Windows\\CurrentVersion\\Run", true))
                 {
                     // If the Run key is missing, nothing is done. Any registry error is ignored

@@ -289,13 +289,12 @@ namespace NetManager
 
         private void StartReverseLookup(MtrHop hop, string addr)
         {
-            string capturedAddr = addr;
             ThreadPool.QueueUserWorkItem(delegate
             {
                 string name = "";
                 try
                 {
-                    IPHostEntry e = Dns.GetHostEntry(capturedAddr);
+                    IPHostEntry e = Dns.GetHostEntry(addr);
                     if (e != null && !string.IsNullOrEmpty(e.HostName)) name = e.HostName;
                 }
                 catch { }
@@ -303,7 +302,7 @@ namespace NetManager
                 {
                     // The name is applied only if the hop still holds the address that was looked
                     // up.
-                    lock (_sync) { if (hop.Address == capturedAddr) hop.Name = name; }
+                    lock (_sync) { if (hop.Address == addr) hop.Name = name; }
                 }
             });
         }

@@ -227,19 +227,17 @@ namespace NetManager
                         break;
                     }
                 }
+                var dns = new List<string>();
+                foreach (IPAddress d in ipp.DnsAddresses)
                 {
-                    var dns = new List<string>();
-                    foreach (IPAddress d in ipp.DnsAddresses)
-                    {
-                        if (d.AddressFamily == AddressFamily.InterNetwork) dns.Add(d.ToString());
-                    }
-                    if (dns.Count > 0) cfg.Dns1 = dns[0];
-                    if (dns.Count > 1) cfg.Dns2 = dns[1];
-                    // If the IPv4 properties throw, Dhcp keeps its default.
-                    try { cfg.Dhcp = ipp.GetIPv4Properties() != null && ipp.GetIPv4Properties().IsDhcpEnabled; }
-                    catch {}
-                    cfg.DnsStatic = HasStaticDns(ni);
+                    if (d.AddressFamily == AddressFamily.InterNetwork) dns.Add(d.ToString());
                 }
+                if (dns.Count > 0) cfg.Dns1 = dns[0];
+                if (dns.Count > 1) cfg.Dns2 = dns[1];
+                // If the IPv4 properties throw, Dhcp keeps its default.
+                try { cfg.Dhcp = ipp.GetIPv4Properties() != null && ipp.GetIPv4Properties().IsDhcpEnabled; }
+                catch {}
+                cfg.DnsStatic = HasStaticDns(ni);
             }
             catch { }
             return cfg;
@@ -365,9 +363,9 @@ namespace NetManager
             if (p.Dhcp)
                 return ApplyConfig(p.Interface, true, "", "", "", true, "", "", out error);
             // A static profile with no Dns1 keeps the fixed address but takes DNS from DHCP.
-            bool d1 = string.IsNullOrEmpty(p.Dns1);
+            bool dhcpDns = string.IsNullOrEmpty(p.Dns1);
             return ApplyConfig(p.Interface, false, p.Ip, p.Mask, p.Gateway,
-                               d1, p.Dns1, p.Dns2, out error);
+                               dhcpDns, p.Dns1, p.Dns2, out error);
         }
 
         public static bool ApplyDhcp(string ifaceName, out string error)
@@ -525,7 +523,7 @@ namespace NetManager
         {
             if (!IsValidIp(s)) return false;
             byte[] b = IPAddress.Parse(s.Trim()).GetAddressBytes();
-            bool toReached = false;
+            bool zeroReached = false;
             for (int i = 0; i < b.Length; i++)
             {
                 int v = b[i];
@@ -540,9 +538,9 @@ namespace NetManager
                 // This builds a byte with only the top `ones` bits set. For ones = 3 that is 0xE0.
                 for (int bit = 7; bit >= 8 - ones; bit--) expect |= (1 << bit);
                 if (expect != v) return false;
-                if (toReached && ones > 0) return false; // встретили единицы после 0 - неверно
+                if (zeroReached && ones > 0) return false; // встретили единицы после 0 - неверно
                 // Any byte with fewer than 8 ones ends the prefix, so every later byte must be 0.
-                if (ones < 8) toReached = true;
+                if (ones < 8) zeroReached = true;
             }
             return true;
         }

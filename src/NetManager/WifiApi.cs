@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -484,10 +485,10 @@ namespace NetManager
                 return true; // уже в нужном состоянии
             // Regex.Escape turns the literal tag into a pattern so the replacement can ignore
             // case. Every occurrence is replaced.
-            xml = System.Text.RegularExpressions.Regex.Replace(
-                xml, System.Text.RegularExpressions.Regex.Escape(needle),
+            xml = Regex.Replace(
+                xml, Regex.Escape(needle),
                 "<connectionMode>" + to + "</connectionMode>",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                RegexOptions.IgnoreCase);
             return SetProfileXml(iface, xml, out error);
         }
 
@@ -559,7 +560,7 @@ namespace NetManager
             string pwd = XmlEscape(password ?? "");
             bool open = string.IsNullOrEmpty(password);
 
-            var xml = new System.Text.StringBuilder();
+            var xml = new StringBuilder();
             xml.Append("<?xml version=\"1.0\"?>");
             xml.Append("<WLANProfile xmlns=\"http://www.microsoft.com/networking/WLAN/profile/v1\">");
             xml.Append("<name>").Append(name).Append("</name>");
