@@ -206,10 +206,10 @@ namespace NorvaNex
                         WriteWv2Log("wv2 environment OK");
                         // The handler is attached before Navigate, so the first completion is not
                         // missed.
-                        wv.CoreWebView2.NavigationCompleted += async delegate(object s2, Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs e2)
+                        wv.CoreWebView2.NavigationCompleted += async delegate(object sender, Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs e)
                         {
-                            WriteWv2Log("wv2 nav ok=" + e2.IsSuccess + " status=" + e2.WebErrorStatus);
-                            if (!e2.IsSuccess) { code = 3; Application.Exit(); return; }
+                            WriteWv2Log("wv2 nav ok=" + e.IsSuccess + " status=" + e.WebErrorStatus);
+                            if (!e.IsSuccess) { code = 3; Application.Exit(); return; }
                             try
                             {
                                 string title = await wv.CoreWebView2.ExecuteScriptAsync("document.title");
@@ -233,7 +233,7 @@ namespace NorvaNex
                 Application.Run(host);
                 wd.Stop();
             }
-            catch (Exception ex2) { WriteWv2Log("wv2 outer EX " + ex2.Message); code = 7; }
+            catch (Exception ex) { WriteWv2Log("wv2 outer EX " + ex.Message); code = 7; }
             WriteWv2Log("wv2 test code=" + code);
             return code;
         }
